@@ -46,12 +46,12 @@ namespace StructureFlow.Example
             {
                 string[] f = lines[i].Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
                 if (f.Length == 0 || f[0].StartsWith("#")) continue;
-                if (f.Length != 6 || !f.All(s => double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out _)))
+                var n = new double[6];
+                if (f.Length != 6 || Enumerable.Range(0, 6).Any(k => !double.TryParse(f[k], NumberStyles.Float, CultureInfo.InvariantCulture, out n[k])))
                 {
                     Console.Error.WriteLine($"{args[0]}, line {i + 1}: expected x y z dx dy dz");
                     return 1;
                 }
-                double[] n = f.Select(double.Parse).ToArray();
                 points.Add(new Point3d(n[0], n[1], n[2]));
                 vectors.Add(new Vector3d(n[3], n[4], n[5]));
             }

@@ -334,8 +334,12 @@ namespace Rhino.Collections
         public int ClosestIndex(Point3d testPoint)
         {
             int best = -1;
+            double min = double.MaxValue;
             for (int i = 0; i < Count; i++)
-                if (best == -1 || this[i].DistanceTo(testPoint) < this[best].DistanceTo(testPoint)) best = i;
+            {
+                double d = this[i].DistanceTo(testPoint);
+                if (d < min) { min = d; best = i; }
+            }
             return best;
         }
     }
