@@ -118,7 +118,7 @@ namespace StructureFlow
                     }
 
                     // 检查线中点是否位于感应线上
-                    Point3d mid = poly.PointAt(0.5);
+                    Point3d mid = poly.ToPolylineCurve().PointAtNormalizedLength(0.5);
                     // Paths whose midpoint lies on the sensor segment are treated as running along
                     // the line and are dropped.
                     if (sensorLine.DistanceTo(mid, true) < tol) continue;

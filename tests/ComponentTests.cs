@@ -190,6 +190,10 @@ namespace StructureFlow.Tests
             Assert.Equal(new[] { 2, 5, 3, 3 }, Preview(component).Drawn.Select(d => d.Points.Count));
             var box = component.ClippingBox;
             Assert.Equal((0, 0, 0, 4, 1, 1), (box.Min.X, box.Min.Y, box.Min.Z, box.Max.X, box.Max.Y, box.Max.Z));
+
+            // A detour whose first segment runs along the line is kept: its midpoint by length is off the line.
+            var bent = new[] { Chain[0], new Point3d(1, 0, 0), new Point3d(2.5, 0.5, 0), Chain[4] };
+            Assert.Equal(new[] { "0,0,0 1,0,0 2.5,0.5,0 4,0,0" }, Solve(new Adaptability(), bent, new Line(Chain[0], Chain[4]), 9.0, 1.0)[0].Select(p => string.Join(" ", (Polyline)p)));
         }
 
         [Fact]

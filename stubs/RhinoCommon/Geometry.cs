@@ -189,6 +189,28 @@ namespace Rhino.Geometry
             int i = Math.Max(0, Math.Min(Count - 2, (int)Math.Floor(t)));
             return new Line(this[i], this[i + 1]).PointAt(t - i);
         }
+
+        public PolylineCurve ToPolylineCurve() => new PolylineCurve(this);
+    }
+
+    /// <summary>A curve along a polyline's points, measured by length.</summary>
+    public class PolylineCurve
+    {
+        private readonly List<Line> _segments;
+
+        internal PolylineCurve(Polyline polyline) { _segments = Enumerable.Range(0, polyline.Count - 1).Select(i => new Line(polyline[i], polyline[i + 1])).ToList(); }
+
+        /// <summary>The point that lies this fraction of the whole length along the segments.</summary>
+        public Point3d PointAtNormalizedLength(double length)
+        {
+            double left = length * _segments.Sum(s => s.Length);
+            foreach (Line s in _segments)
+            {
+                if (left <= s.Length) return s.PointAt(s.Length > 0 ? left / s.Length : 0);
+                left -= s.Length;
+            }
+            return _segments.Last().To;
+        }
     }
 
     /// <summary>A triangle mesh: each face holds three vertex indices.</summary>
