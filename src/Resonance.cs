@@ -94,7 +94,7 @@ namespace StructureFlow
 
             // Model vectors are paired with model points by index. Openness points take the index
             // slots after the model points, so ModelV is expected to hold at least as many entries
-            // as ModelP.
+            // as ModelP; entries past the model points are ignored.
             if (modelPts.Count == 0 || modelVecs.Count == 0) return;
 
             // ==========================================
@@ -104,7 +104,7 @@ namespace StructureFlow
             List<string> checkInfo = new List<string>();
 
             List<Point3d> combinedP = new List<Point3d>(modelPts);
-            List<Vector3d> currentVecs = new List<Vector3d>(modelVecs);
+            List<Vector3d> currentVecs = new List<Vector3d>(modelVecs.Take(modelPts.Count));
 
             int uniqueOpennessCount = 0;
 

@@ -70,6 +70,8 @@ namespace StructureFlow.Tests
             double bc = Math.Sqrt(13);
             Assert.Equal(new[] { 0.05, (Math.Sqrt(2.1 * 2.1 + 9) - bc) / bc, 0 }, outputs[1].Cast<double>(), new Tolerance());
             Assert.Equal(3, outputs[2].Single());
+            // Extra ModelV entries past the model points are ignored.
+            Assert.Equal(outputs[1], Resonance(new[] { A, B, C }, new[] { Still, new Vector3d(0.1, 0, 0), Still, new Vector3d(9, 9, 9) })[1]);
         }
 
         [Fact]
