@@ -329,9 +329,9 @@ namespace StructureFlow
                         if (pointSurfaceIndices[i] != -1 && pointSurfaceIndices[i] == pointSurfaceIndices[j]) return;
 
                         double L0 = combinedP[i].DistanceTo(combinedP[j]);
-                        // Rejecting lengths below minDist also keeps L0 away from zero before the
-                        // division, as long as T0 is positive.
-                        if (L0 < minDist) return;
+                        // Lengths below minDist are rejected, and so are coincident points (closer
+                        // than tol), which keeps L0 away from zero before the division.
+                        if (L0 < minDist || L0 < tol) return;
 
                         Point3d P_def_i = combinedP[i] + currentV[i];
                         Point3d P_def_j = combinedP[j] + currentV[j];

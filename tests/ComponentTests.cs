@@ -104,6 +104,8 @@ namespace StructureFlow.Tests
             var outputs = Resonance(new[] { A, B, C }, new[] { Still, Still, Still }, (6, new Interval(2.5, 10)));
             Assert.Equal(2, outputs[0].Count);
             Assert.DoesNotContain(outputs[0], l => Joins(l, A, B));
+            // From zero, coincident points still make no line.
+            Assert.Equal(2, Resonance(new[] { A, B, A }, new[] { Still, Still, new Vector3d(0.1, 0, 0) }, (6, new Interval(0, 10)))[2].Single());
         }
 
         [Fact]
