@@ -59,7 +59,14 @@ namespace StructureFlow
             if (!DA.GetData(3, ref lineWidth)) return; // 对应Width
 
             // 3. 参数校验
-            if (points == null || points.Count < 2 || searchDepth < 1) return;
+            if (points == null || points.Count < 2 || searchDepth < 1)
+            {
+                // Nothing is solved, so the previous solve's preview is cleared as well.
+                _displaySensorL = new Line();
+                _displayAdaptL.Clear();
+                _displayPlaneAdaptL.Clear();
+                return;
+            }
 
             // 显示数据缓存
             _displaySensorL = sensorLine;
