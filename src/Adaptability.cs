@@ -145,6 +145,7 @@ namespace StructureFlow
                     }
                 }
             }
+            tree.Dispose();
 
             // 输出
             DA.SetDataList(0, allAdaptL);           

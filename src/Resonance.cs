@@ -357,6 +357,7 @@ namespace StructureFlow
                     });
                 });
             }
+            tree.Dispose();
 
             var filteredPairs = new ConcurrentBag<LineData>();
             Parallel.ForEach(potentialPairs, item =>

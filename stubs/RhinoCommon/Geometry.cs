@@ -309,7 +309,7 @@ namespace Rhino.Geometry
     }
 
     /// <summary>A flat list searched whole; searches only read it, so they may run at once.</summary>
-    public class RTree
+    public class RTree : IDisposable
     {
         private readonly List<KeyValuePair<int, Point3d>> _items = new List<KeyValuePair<int, Point3d>>();
 
@@ -330,6 +330,8 @@ namespace Rhino.Geometry
                 }
             return found;
         }
+
+        public void Dispose() => _items.Clear();
     }
 }
 
