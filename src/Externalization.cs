@@ -16,7 +16,7 @@ namespace StructureFlow
         // 将结果数据存储为类成员，以便在DrawViewportWires中使用
         private List<Line> _lines = new List<Line>();
         private List<double> _mappedValues = new List<double>();
-        private List<double> _ssValues = new List<double>();
+        private List<double> _squaredValues = new List<double>();
         private List<System.Drawing.Color> _colors = new List<System.Drawing.Color>();
         private double _widthFactor = 0;
 
@@ -64,7 +64,7 @@ namespace StructureFlow
             // 重置显示缓存
             _lines.Clear();
             _mappedValues.Clear();
-            _ssValues.Clear();
+            _squaredValues.Clear();
             _colors.Clear();
             // The width is stored before the empty checks, so an early return leaves empty caches
             // and nothing is drawn.
@@ -114,18 +114,18 @@ namespace StructureFlow
                 double mappedValue = (sensorStrains[i] - minStrain) / range;
 
                 // Squaring keeps 0..1 but pushes small values down, e.g. 0.5 becomes 0.25.
-                double valueSS = Math.Pow(mappedValue, 2); // 取平方增强效果，重点突出大应变区。
+                double squaredValue = Math.Pow(mappedValue, 2); // 取平方增强效果，重点突出大应变区。
 
-                results.Add(valueSS);
+                results.Add(squaredValue);
 
                 // Alpha follows the squared value, so lines with the lowest strain are fully
                 // transparent.
-                int alpha = (int)Math.Max(0, Math.Min(255, valueSS * 255));
+                int alpha = (int)Math.Max(0, Math.Min(255, squaredValue * 255));
                 System.Drawing.Color color = System.Drawing.Color.FromArgb(alpha, 255, 255, 255);
 
                 // 将计算结果存入成员变量，供DrawViewportWires使用
                 _lines.Add(line);
-                _ssValues.Add(valueSS);
+                _squaredValues.Add(squaredValue);
                 _mappedValues.Add(mappedValue);
                 _colors.Add(color);
             }
@@ -148,7 +148,7 @@ namespace StructureFlow
             for (int i = 0; i < _lines.Count; ++i)
             {
                 var color = _colors[i];
-                var value = _ssValues[i];
+                var value = _squaredValues[i];
                 var mappedVal = _mappedValues[i];
 
                 // 4. 渐变线条显示
