@@ -179,16 +179,10 @@ namespace Rhino.Geometry
         }
     }
 
-    /// <summary>An open or closed chain of points; PointAt(t) runs segment floor(t) at fraction t - floor(t).</summary>
+    /// <summary>An open or closed chain of points.</summary>
     public class Polyline : Point3dList
     {
         public Polyline() { }
-
-        public Point3d PointAt(double t)
-        {
-            int i = Math.Max(0, Math.Min(Count - 2, (int)Math.Floor(t)));
-            return new Line(this[i], this[i + 1]).PointAt(t - i);
-        }
 
         public PolylineCurve ToPolylineCurve() => new PolylineCurve(this);
     }
